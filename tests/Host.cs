@@ -27,9 +27,11 @@ namespace SyveTo.Tests
             if (!FlightRunner.PressMenu(FlightRunner.FindPart(part), entry)) throw new InvalidOperationException("no menu entry " + entry);
         }
 
+        /// <summary>Presses the button in one frame; the next frame draws what follows.</summary>
         public static void Click(string caption)
         {
             GUI.QueueButton(caption);
+            FlightRunner.Frame();
             FlightRunner.Frame();
         }
 

@@ -182,7 +182,8 @@ namespace SyveTo.ResourceTransfer
                         // window.
                         if (transferEnabled && !guiInitialized)
                         {
-                            // Initiate the GUI
+                            // Initiate the GUI; ToggleResourceTransfer may have queued it already
+                            RenderingManager.RemoveFromPostDrawQueue(3, new Callback(drawGUI));
                             RenderingManager.AddToPostDrawQueue(3, new Callback(drawGUI));
                             // Takes the window off the draw queue before the part goes away.
                             part.OnJustAboutToBeDestroyed += new Callback(CleanUpGUI);
@@ -249,7 +250,8 @@ namespace SyveTo.ResourceTransfer
                         // window.
                         if (transferEnabled && !guiInitialized)
                         {
-                            // Initiate the GUI
+                            // Initiate the GUI; ToggleResourceTransfer may have queued it already
+                            RenderingManager.RemoveFromPostDrawQueue(3, new Callback(drawGUI));
                             RenderingManager.AddToPostDrawQueue(3, new Callback(drawGUI));
                             part.OnJustAboutToBeDestroyed += new Callback(CleanUpGUI);
                             guiInitialized = true;
@@ -335,6 +337,8 @@ namespace SyveTo.ResourceTransfer
             else
             {
                 this.transferEnabled = true;
+                // Close leaves the window queued, so that registration is dropped first.
+                RenderingManager.RemoveFromPostDrawQueue(3, new Callback(drawGUI));
                 RenderingManager.AddToPostDrawQueue(3, new Callback(drawGUI));
                 Logger.Debug(debug, "transferEnabled", "true");
             }
