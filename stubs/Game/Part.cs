@@ -8,10 +8,7 @@ using UnityEngine;
 
 public delegate void Callback();
 
-public class ProtoCrewMember
-{
-    public string name;
-}
+public class ProtoCrewMember { }
 
 public class PartResource
 {

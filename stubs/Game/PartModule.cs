@@ -54,12 +54,11 @@ public class BaseEventList : List<BaseEvent>
 
 public class BaseEventData
 {
-    public enum Sender { USER, AUTO }
+    public enum Sender { USER }
 
     private readonly Dictionary<string, object> values = new Dictionary<string, object>();
-    public Sender sender;
 
-    public BaseEventData(Sender sender) { this.sender = sender; }
+    public BaseEventData(Sender sender) { }
 
     public void Set<T>(string key, T value) { values[key] = value; }
     public object Get(string key) { return values.TryGetValue(key, out object v) ? v : null; }
@@ -67,7 +66,7 @@ public class BaseEventData
 
 public class PartModule : MonoBehaviour
 {
-    public enum StartState { None, Editor, PreLaunch, Landed, Flying, Flight }
+    public enum StartState { Flight }
 
     private BaseFieldList fields;
     private BaseEventList events;

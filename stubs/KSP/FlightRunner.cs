@@ -59,7 +59,7 @@ namespace KSP
             foreach (KeyValuePair<string, string> kv in pn.values)
             {
                 if (kv.Key == "crew")
-                    for (int i = 0; i < int.Parse(kv.Value); i++) p.protoModuleCrew.Add(new ProtoCrewMember { name = p.name + " crew " + i });
+                    for (int i = 0; i < int.Parse(kv.Value); i++) p.protoModuleCrew.Add(new ProtoCrewMember());
                 else if (kv.Key != "type" && kv.Key != "position")
                     Set(p, p.GetType().GetField(kv.Key), p.GetType().GetProperty(kv.Key), kv.Value);
             }

@@ -26,16 +26,12 @@ namespace UnityEngine
     {
         public int id;
         public string title;
-        public Rect rect;
         public List<GUIRow> rows = new List<GUIRow>();
     }
 
     public class GUISkin { }
 
-    public class GUILayoutOption
-    {
-        public float minWidth;
-    }
+    public class GUILayoutOption { }
 
     public static class Screen
     {
@@ -70,7 +66,7 @@ namespace UnityEngine
         internal static Rect Window(int id, Rect rect, WindowFunction func, string title)
         {
             GUIWindow outer = current;
-            current = new GUIWindow { id = id, title = title, rect = rect };
+            current = new GUIWindow { id = id, title = title };
             func(id);
             windows.RemoveAll(w => w.id == id && w.title == title);
             windows.Add(current);
@@ -124,7 +120,7 @@ namespace UnityEngine
             return GUI.Window(id, rect, func, title);
         }
 
-        public static GUILayoutOption MinWidth(float width) { return new GUILayoutOption { minWidth = width }; }
+        public static GUILayoutOption MinWidth(float width) { return new GUILayoutOption(); }
 
         public static void Label(string text) { GUI.Row("label", text, 0); }
 

@@ -101,7 +101,7 @@ namespace UnityEngine
 
         internal IEnumerable<Transform> Walk() { return new[] { this }.Concat(children.SelectMany(c => c.Walk())); }
 
-        /// <summary>Re-parents and keeps the world position and rotation.</summary>
+        /// <summary>Re-parents and keeps the world position and rotation; never to itself.</summary>
         public Transform parent
         {
             get { return mParent; }
@@ -191,9 +191,9 @@ namespace UnityEngine
         public Mesh mesh;
     }
 
-    public enum LightType { Spot, Directional, Point }
-    public enum LightRenderMode { Auto, ForcePixel, ForceVertex }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Spot, Point }
+    public enum LightRenderMode { ForcePixel }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
