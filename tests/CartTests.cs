@@ -198,7 +198,7 @@ namespace SyveTo.Tests
         }
 
         [Fact]
-        public void KrakensbaneOffsetPacksOtherVesselsAndShiftsTheRest()
+        public void KrakensbaneOffsetPacksOtherVesselsAndShiftsTheRestInEachFlight()
         {
             FlightRunner.Load(Rover + "VESSEL\n{\nname = Other\nposition = 100,0,0\n}\nVESSEL\n{\nname = Parked\nposition = 200,0,0\n}\n");
             FlightRunner.FindVessel("Parked").GoOnRails();
@@ -206,6 +206,10 @@ namespace SyveTo.Tests
             Assert.Equal(new[] { 10f, 100f, 200f }, FlightGlobals.Vessels.Select(v => v.transform.position.x));
             Assert.True(FlightRunner.FindVessel("Other").packed);
             Assert.False(FlightRunner.FindVessel("Rover").packed);
+
+            FlightRunner.Load(Rover);
+            SyveTo.Core.KrakensbaneUtils.setOffset(new Vector3(10, 0, 0));
+            Assert.Equal(10f, FlightRunner.FindVessel("Rover").transform.position.x);
         }
     }
 }

@@ -21,8 +21,8 @@ namespace SyveTo.Core
 					vessel.GoOnRails();
 				}
 			}
-			// The Krakensbane instance is looked up once and then cached.
-			cachedBane = cachedBane ?? (cachedBane = (Krakensbane)UnityEngine.Object.FindObjectOfType(typeof(Krakensbane)));
+			// The Krakensbane instance is cached, and looked up again once the cached one is destroyed.
+			cachedBane = cachedBane ? cachedBane : (Krakensbane)UnityEngine.Object.FindObjectOfType(typeof(Krakensbane));
 			cachedBane.setOffset(offset);
 		}
 	}

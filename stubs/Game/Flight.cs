@@ -26,9 +26,13 @@ public static class FlightGlobals
 
 public class Krakensbane : MonoBehaviour
 {
-    /// <summary>Shifts every vessel that is not packed by offset.</summary>
+    /// <summary>
+    /// Shifts every vessel that is not packed by offset. A destroyed one, of a flight that was left,
+    /// shifts nothing.
+    /// </summary>
     public void setOffset(Vector3 offset)
     {
+        if (!this) return;
         foreach (Vessel v in FlightGlobals.Vessels.Where(v => !v.packed)) v.transform.position += offset;
     }
 }

@@ -18,10 +18,13 @@ namespace KSP
 
         public static IEnumerable<Part> Parts { get { return FlightGlobals.Vessels.SelectMany(v => v.parts); } }
 
-        /// <summary>Starts a fresh flight from craft text: VESSEL { PART { RESOURCE, MODULE, PART } }.</summary>
+        /// <summary>
+        /// Starts a fresh flight from craft text: VESSEL { PART { RESOURCE, MODULE, PART } }. The
+        /// earlier flight's objects are destroyed, as leaving the scene does.
+        /// </summary>
         public static void Load(string craftText)
         {
-            GameObject.live.Clear();
+            foreach (GameObject g in GameObject.live.ToList()) Object.Destroy(g);
             FlightGlobals.Vessels.Clear();
             FlightGlobals.ActiveVessel = null;
             RenderingManager.queues.Clear();
