@@ -88,7 +88,7 @@ namespace SyveTo.Tests
         [Theory]
         [InlineData("LegacyCart")]
         [InlineData("WheeledVehicle")]
-        public void LightSwapsShaderAndColour(string ns)
+        public void LightSwapsShaderAndColourAndNeedsNoRenderer(string ns)
         {
             var lamp = new GameObject("lamp");
             var bumped = new Material(Shader.Find("KSP/Specular"));
@@ -114,6 +114,10 @@ namespace SyveTo.Tests
             plain.AddComponent<Renderer>().material = new Material(Shader.Find("Diffuse"));
             Make(ns, "CartLight", plain.transform);
             Assert.Equal("KSP/Specular", plain.GetComponent<Renderer>().material.shader.name);
+
+            var bare = new GameObject("bare");
+            ((dynamic)Make(ns, "CartLight", bare.transform)).enabled = true;
+            Assert.True(bare.GetComponent<Light>().enabled);
         }
 
         private static dynamic State(string ns, string body, bool active = true)

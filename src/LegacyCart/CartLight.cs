@@ -24,11 +24,12 @@ namespace SyveTo.LegacyCart {
             mLight.enabled = false;
 
             // Without the light, a material carrying a _BumpMap texture uses the bumped shader,
-            // otherwise the plain specular one.
+            // otherwise the plain specular one. A transform without a renderer keeps only the light.
             bumped = t.renderer != null
                 && t.renderer.material != null
                 && t.renderer.material.GetTexture("_BumpMap") != null;
-            mParent.renderer.material.shader = bumped ? bumpShader : metalShader;
+            if (t.renderer != null && t.renderer.material != null)
+                mParent.renderer.material.shader = bumped ? bumpShader : metalShader;
         }
 
         public Color color {
@@ -81,6 +82,8 @@ namespace SyveTo.LegacyCart {
             }
             set {
                 mLight.enabled = value;
+                if (mParent.renderer == null || mParent.renderer.material == null)
+                    return;
                 // While lit, the self-illuminated shader applies; when unlit, the shader chosen at
                 // construction returns. The material takes the light's color either way.
                 mParent.renderer.material.shader = value ? lightShader : bumped ? bumpShader : metalShader;

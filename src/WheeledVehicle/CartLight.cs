@@ -30,10 +30,11 @@ namespace SyveTo.WheeledVehicle {
             // Clears the bits for layers 16 and 31, so objects in those layers are not lit.
             mLight.cullingMask = ~(1 << 16 | 1 << 31);
             mLight.enabled = false;
-            // The constructor requires t to have a renderer and material. bumped only records
-            // whether that material has a _BumpMap texture.
+            // bumped only records whether t's material has a _BumpMap texture. Without a renderer
+            // and material, only the light is kept.
             bumped = t.renderer != null && t.renderer.material != null && t.renderer.material.GetTexture ("_BumpMap") != null;
-            mParent.renderer.material.shader = bumped ? bumpShader : metalShader;
+            if (t.renderer != null && t.renderer.material != null)
+                mParent.renderer.material.shader = bumped ? bumpShader : metalShader;
 		}
 		
 		public Color color {
@@ -91,6 +92,8 @@ namespace SyveTo.WheeledVehicle {
 			
 			set {
 				mLight.enabled = value;
+				if (mParent.renderer == null || mParent.renderer.material == null)
+					return;
 				mParent.renderer.material.shader = value ? lightShader : (bumped ? bumpShader : metalShader);
 				// The material takes the light's colour at the moment of switching. Later colour
 				// changes reach it only when enabled is set again.
