@@ -183,6 +183,7 @@ namespace SyveTo.Tests
             dynamic control = Make(ns, "SmoothControl", 5f);
             control.value = 2f;
             FlightRunner.Run(0.2);
+            Assert.Equal(1f, (float)control.currentValue, 3);
             Assert.Equal(1f, (float)control.value, 3);
             FlightRunner.Run(0.4);
             Assert.Equal(2f, (float)control.value);

@@ -55,11 +55,12 @@ namespace SyveTo.LegacyCart
 		}
 		
 		/// <summary>
-		/// The getter returns the target. The setter jumps there at once, without ramping.
+		/// The getter returns the value the ramp has reached. The setter jumps to a new value at
+		/// once, without ramping.
 		/// </summary>
 		public float currentValue {
 			get {
-				return mTargetValue;
+				return this.value;
 			}
 		
 			set {

@@ -48,7 +48,7 @@ namespace SyveTo.WheeledVehicle
 		{
 			get
 			{
-				return mTargetValue;
+				return this.value;
 			}
 			set
 			{
