@@ -117,7 +117,7 @@ namespace SyveTo.Tests
         }
 
         [Fact]
-        public void TargetLeavingRangeStopsTheTransfer()
+        public void TargetLeavingRangeStopsTheTransferWithOrWithoutTheWindow()
         {
             Begin(100, "Near", 250, 0);
             FlightRunner.Run(0.1);
@@ -125,6 +125,13 @@ namespace SyveTo.Tests
             FlightRunner.Run(2);
             Assert.Equal((90.0, 6.0), (Ore("Source"), Ore("Near")));
             Assert.Contains("Target out of range.", Rows());
+
+            Begin(100, "Near", 250, 0);
+            FlightRunner.Run(0.1);
+            FlightGlobals.ActiveVessel = FlightRunner.FindVessel("Near");
+            FlightRunner.FindVessel("Near").transform.position = new Vector3(1200, 0, 0);
+            FlightRunner.Run(2);
+            Assert.Equal((90.0, 6.0), (Ore("Source"), Ore("Near")));
         }
 
         [Fact]

@@ -115,8 +115,8 @@ namespace SyveTo.ResourceTransfer
         private CleverResourceTransferVessel currentCleverTarget;
         private Part currentTargetPart;
         /// <summary>
-        /// Only WindowGUI assigns this value. TransferResource and both line-of-sight checks read
-        /// the cached value, so it is current only while the window is drawn.
+        /// WindowGUI assigns this value, and so does each transfer tick before its line-of-sight
+        /// check and TransferResource read it, even while the window is not drawn.
         /// </summary>
         private float currentTargetDistance;
         private double currentTargetAvailableResource;
@@ -204,6 +204,7 @@ namespace SyveTo.ResourceTransfer
                         // Reduce frequency of the transfer event
                         if (Time.time - lastTransfer > 1f)
                         {
+                            currentTargetDistance = GetVesselDistance(vessel, currentTarget);
                             // The obstruction test runs before each transfer, so a blocked beam
                             // stops the transfer even after it has started.
                             if(currentTargetDistance <= visualRange && useLineOfSight && LosUtils.Obstructed(part.gameObject, currentTargetPart.gameObject))
@@ -400,7 +401,7 @@ namespace SyveTo.ResourceTransfer
                 {
                     Logger.Debug(debug, "GUI", "manageTransfer");
                     GUILayout.Space(10);
-                    // This is the only place currentTargetDistance is refreshed.
+                    // Transfer ticks refresh currentTargetDistance too.
                     currentTargetDistance = GetVesselDistance(vessel, currentTarget);
                     GUILayout.Label("Target: " + currentTarget.vesselName);
                     GUILayout.Label("Target Distance: " + decimal.Round((decimal)currentTargetDistance) + " Meters");
