@@ -52,6 +52,9 @@ namespace SyveTo.Tests
             LineRenderer beam = FlightRunner.FindPart("Source").GetComponent<LineRenderer>();
             Assert.True(beam.enabled);
             Assert.Equal((1f, 250f), (beam.positions[0].y, beam.positions[1].x));
+            Material material = beam.material;
+            FlightRunner.Frame();
+            Assert.Same(material, beam.material);
 
             Host.Click("Stop Transfer");
             FlightRunner.Run(2);

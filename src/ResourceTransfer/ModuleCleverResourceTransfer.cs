@@ -223,7 +223,7 @@ namespace SyveTo.ResourceTransfer
                         }
                         // The beam is redrawn every physics tick while the transfer is on, not
                         // only on transfer ticks.
-                        lr.material = new Material(Shader.Find(transferBeamMaterial));
+                        if (lr.material == null) lr.material = new Material(Shader.Find(transferBeamMaterial));
                         var c1 = new Color(transferBeamSourceColor.x, transferBeamSourceColor.y, transferBeamSourceColor.z);
                         var c2 = new Color(transferBeamTargetColor.x, transferBeamTargetColor.y, transferBeamTargetColor.z);
                         lr.SetColors(c1, c2);
