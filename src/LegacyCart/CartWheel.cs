@@ -313,7 +313,7 @@ namespace SyveTo.LegacyCart
             mCollider.suspensionSpring = mJoint;
             mCollider.motorTorque = mHasMotor ? mMotorTorque : 0f;
             mCollider.brakeTorque = mBrakeTorque;
-            mCollider.steerAngle = mSteerAngle;
+            mCollider.steerAngle = mCanSteer ? mSteerAngle * SteerCoeff : 0;
             // The friction curves are structs: copy, change, then write back.
             var t = mCollider.forwardFriction;
             t.stiffness = mOwner.forwardFriction;

@@ -236,7 +236,7 @@ namespace SyveTo.WheeledVehicle {
 			mCollider.suspensionSpring = mJoint;
 			mCollider.motorTorque = mHasMotor ? mMotorTorque : 0;
 			mCollider.brakeTorque = mBrakeTorque;
-			mCollider.steerAngle = mSteerAngle;
+			mCollider.steerAngle = mCanSteer ? mSteerAngle * SteerCoeff : 0;
 			
 			WheelFrictionCurve friction = mCollider.forwardFriction;
 			friction.stiffness = mOwner.forwardFriction;
