@@ -32,7 +32,7 @@ namespace SyveTo.WheeledVehicle {
 				return;
 
 			bool hasAutoPilot = false;
-			bool hasRemoteCore = false;
+			bool hasCommandPod = false;
 			bool hasCrewCapacity = false;
 			bool hasCrew = false;
 			
@@ -67,7 +67,7 @@ namespace SyveTo.WheeledVehicle {
 						hasCrewCapacity = true;
 					
 					if (p is CommandPod)
-						hasRemoteCore = true;
+						hasCommandPod = true;
 					
 					// Remote-control properties are read by reflection. If one is missing or a
 					// read throws, the earlier values stay. With several such parts, the last one
@@ -103,7 +103,7 @@ namespace SyveTo.WheeledVehicle {
 			if (onRemoteControl) {
 				controllable = hasRemoteControlRoute && (hasCrew || !hasCrewCapacity);
 			} else {
-				controllable = hasCrew || ((hasAutoPilot || hasRemoteCore) && !hasCrewCapacity);
+				controllable = hasCrew || ((hasAutoPilot || hasCommandPod) && !hasCrewCapacity);
 			}
 
 			controllable = controllable && part.vessel && part.vessel.isActiveVessel;
