@@ -117,18 +117,14 @@ namespace SyveTo.LegacyCart
             Mesh mesh = mWheel.GetComponent<MeshFilter>().mesh;
             if (mesh)
             {
-                float R;
-                Vector3 v;
-                Vector3[] vv = mesh.vertices;
-                for (int i = 0; i < vv.Length; i++)
+                foreach (Vector3 v in mesh.vertices)
                 {
-                    v = vv[i];
                     // The radius is the largest distance from the mesh's local x axis, compared
                     // squared so only one square root is needed. Example: vertex (0.1, 0.3, 0.4)
-                    // gives R = 0.25, so the radius is 0.5.
-                    R = v.y * v.y + v.z * v.z;
-                    if (R > mRadius)
-                        mRadius = R;
+                    // gives 0.25 squared, so the radius is 0.5.
+                    float radiusSquared = v.y * v.y + v.z * v.z;
+                    if (radiusSquared > mRadius)
+                        mRadius = radiusSquared;
                 }
                 mRadius = Mathf.Sqrt(mRadius);
             }
