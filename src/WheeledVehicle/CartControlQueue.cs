@@ -18,11 +18,8 @@ namespace SyveTo.WheeledVehicle {
 			// States leave only when older than the newest input time minus the delay. With newest
 			// 10.0 and delay 2.5, states below 7.5 come out in queue order. An empty input keeps
 			// maxtime at 0, so nothing with a non-negative time is released.
-			while (Count > 0 && Peek().time < maxtime - delay) {
-				CartControlState t = Peek();
-				res.Add(t);
-				Dequeue();
-			}
+			while (Count > 0 && Peek().time < maxtime - delay)
+				res.Add(Dequeue());
 			
 			return res;
 		}
