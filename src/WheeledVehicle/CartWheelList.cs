@@ -103,18 +103,18 @@ namespace SyveTo.WheeledVehicle {
 			set {
 				// The request is compared with whether any wheel currently exists, not with
 				// mDeployed. It is ignored while any wheel is mid-transition.
-				bool deployed     = false;
+				bool wheelCreated = false;
 				bool intermediate = false;
 				
 				foreach (CartWheel w in this) {
 					if (w.created)
-						deployed = true;
+						wheelCreated = true;
 					
 					if (w.intermediate)
 						intermediate = true;
 				}
 				
-				if (value != deployed && !intermediate) {
+				if (value != wheelCreated && !intermediate) {
 					mDeployed = value;
 					
 					foreach (CartWheel w in this)
