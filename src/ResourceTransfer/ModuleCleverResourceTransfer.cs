@@ -611,43 +611,43 @@ namespace SyveTo.ResourceTransfer
             // out.
             availableTargets.Clear();
 
-            foreach (var Vessel in FlightGlobals.Vessels)
+            foreach (var otherVessel in FlightGlobals.Vessels)
             {
-                if (Vessel != vessel)
+                if (otherVessel != vessel)
                 {
                     // Twice transferRange, so vessels just outside range still appear, and the
                     // window reports them as out of range.
-                    if (GetVesselDistance(vessel, Vessel) <= (transferRange*2))
+                    if (GetVesselDistance(vessel, otherVessel) <= (transferRange*2))
                     {
                         if (longRangeTransfer) //This is a hack to get long range transfers working
                         {
-                            if (Vessel.packed)
+                            if (otherVessel.packed)
                             {
-                                Vessel.Load();
+                                otherVessel.Load();
                             }
                         }
 
-                        Logger.Debug(debug, "checkVessel", Vessel.vesselName);
-                        foreach (Part part in Vessel.parts)
+                        Logger.Debug(debug, "checkVessel", otherVessel.vesselName);
+                        foreach (Part otherPart in otherVessel.parts)
                         {
-                            Logger.Debug(debug, "checkVessel.parts", part.name);
+                            Logger.Debug(debug, "checkVessel.parts", otherPart.name);
                             // A part qualifies only if its module of this type shares this
                             // resourceName.
-                            if (part.Modules.Contains("ModuleCleverResourceTransfer")) //This is a hack to safely get the list of parts without the exception
+                            if (otherPart.Modules.Contains("ModuleCleverResourceTransfer")) //This is a hack to safely get the list of parts without the exception
                             {
-                                Logger.Debug(debug, "checkVessel.parts", part.name + " Module Detected");
+                                Logger.Debug(debug, "checkVessel.parts", otherPart.name + " Module Detected");
                                 //This is a crude abstraction as part.Modules.GetModule("ModuleCleverResourceTransfer") results in a null and breaks transfered beams
-                                if ((string)ModuleUtils.GetFieldValue(part, "ModuleCleverResourceTransfer", "resourceName") == resourceName)
+                                if ((string)ModuleUtils.GetFieldValue(otherPart, "ModuleCleverResourceTransfer", "resourceName") == resourceName)
                                 {
-                                    Logger.Debug(debug, "checkVessel.parts", part.name + " Module Accessed");
+                                    Logger.Debug(debug, "checkVessel.parts", otherPart.name + " Module Accessed");
                                     var targetVessel = new CleverResourceTransferVessel();
-                                    targetVessel.vessel = Vessel;
-                                    targetVessel.part = part;
-                                    targetVessel.distance = GetVesselDistance(vessel, Vessel);
+                                    targetVessel.vessel = otherVessel;
+                                    targetVessel.part = otherPart;
+                                    targetVessel.distance = GetVesselDistance(vessel, otherVessel);
                                     targetVessel.resourceName = resourceName;
-                                    targetVessel.availableResource = ResourceUtils.GetAvailableResource(Vessel, resourceName);
-                                    targetVessel.resourceCapacity = ResourceUtils.GetResourceCapacity(Vessel, resourceName);
-                                    targetVessel.transferBeamOffset = (Vector3)ModuleUtils.GetFieldValue(part, "ModuleCleverResourceTransfer", "transferBeamOffset");
+                                    targetVessel.availableResource = ResourceUtils.GetAvailableResource(otherVessel, resourceName);
+                                    targetVessel.resourceCapacity = ResourceUtils.GetResourceCapacity(otherVessel, resourceName);
+                                    targetVessel.transferBeamOffset = (Vector3)ModuleUtils.GetFieldValue(otherPart, "ModuleCleverResourceTransfer", "transferBeamOffset");
                                     availableTargets.Add(targetVessel);
                                     // Only the first matching part of a vessel is used. It
                                     // supplies the beam end and the beam offset.
