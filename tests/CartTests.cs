@@ -37,7 +37,7 @@ namespace SyveTo.Tests
         private static bool Drive(dynamic list, double seconds)
         {
             bool grounded = false;
-            for (int i = 0; i < seconds / 0.02 - 0.5; i++)
+            for (int i = 0; i < seconds / TimeWarp.fixedDeltaTime - 0.5; i++)
             {
                 FlightRunner.Frame();
                 list.FixedUpdate(0f, 0f, 0f, out grounded);
