@@ -121,7 +121,7 @@ namespace SyveTo.LegacyCart
                 {
                     // The radius is the largest distance from the mesh's local x axis, compared
                     // squared so only one square root is needed. Example: vertex (0.1, 0.3, 0.4)
-                    // gives 0.25 squared, so the radius is 0.5.
+                    // gives a squared distance of 0.25, so the radius is 0.5.
                     float radiusSquared = v.y * v.y + v.z * v.z;
                     if (radiusSquared > mRadius)
                         mRadius = radiusSquared;
